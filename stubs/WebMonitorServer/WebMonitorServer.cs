@@ -32,7 +32,8 @@ namespace WebMonitorServer
         public Dictionary<string, List<JObject>> Logs { get; } = new Dictionary<string, List<JObject>>();
         public int PushCount { get; private set; }
         public List<JObject> Commands { get; } = new List<JObject>();
-        public List<JObject> TelemetryEvents { get; } = new List<JObject>();
+        /// <summary>Each telemetry post with the URL it was sent to.</summary>
+        public List<(string Url, JObject Event)> TelemetryEvents { get; } = new List<(string Url, JObject Event)>();
 
         public static void Main(string[] args)
         {
@@ -99,8 +100,8 @@ namespace WebMonitorServer
 
             if (request.Url.AbsolutePath.EndsWith("telemetry.php", StringComparison.OrdinalIgnoreCase))
             {
-                TelemetryEvents.Add(input);
-                answer = new JObject { ["ok"] = true };
+                TelemetryEvents.Add((request.Url.Host + request.Url.AbsolutePath, input));
+                answer = new JObject { ["recorded"] = input["event"] };
                 return 200;
             }
 
