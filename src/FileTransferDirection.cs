@@ -1,6 +1,3 @@
-using System.Windows.Forms;
-using System.ComponentModel.Design;
-
 namespace ValraVio
 {
     /// <summary>

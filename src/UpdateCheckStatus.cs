@@ -1,9 +1,3 @@
-using System.Net.Http;
-using Newtonsoft.Json;
-using Velopack;
-using Velopack.Locators;
-using Velopack.Sources;
-
 namespace ValraVio
 {
     /// <summary>

@@ -1,9 +1,3 @@
-using System;
-using System.Collections.Concurrent;
-using System.IO.Ports;
-using System.Net.Http;
-using Newtonsoft.Json;
-
 namespace ValraVio
 {
     /// <summary>
