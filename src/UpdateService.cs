@@ -59,14 +59,14 @@ namespace ValraVio
             UpdateCheckResult bestUpdate = null;
             UpdateCheckResult noUpdatesResult = null;
             UpdateCheckResult notInstalledResult = null;
-            UpdateCheckResult sourceUnavailableResult = null;
+            UpdateCheckResult lastResult = null;
 
             foreach (string updateSource in updateSources)
             {
                 UpdateCheckResult result = await CheckForUpdatesFromSourceAsync(updateSource);
                 // Overwritten on every pass, so it ends up holding the last source's result,
                 // whatever its status.
-                sourceUnavailableResult = result;
+                lastResult = result;
 
                 if (result.Status == UpdateCheckStatus.UpdateAvailable)
                 {
@@ -103,7 +103,7 @@ namespace ValraVio
                 return noUpdatesResult;
             }
 
-            return sourceUnavailableResult ?? new UpdateCheckResult
+            return lastResult ?? new UpdateCheckResult
             {
                 Status = UpdateCheckStatus.SourceMissing,
                 CurrentVersion = GetCurrentApplicationVersion()
