@@ -136,7 +136,7 @@ namespace ValraVio
         {
             // The returned task is discarded on purpose: FlushAsync catches its own exceptions, so
             // nothing escapes from the timer thread.
-            FlushAsync();
+            _ = FlushAsync();
         }
 
         private async Task FlushAsync()
